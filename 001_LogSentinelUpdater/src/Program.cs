@@ -242,7 +242,7 @@ internal static class Program
             var removed = OtaInstallerCacheCleaner.PurgeThroughVersion(
                 cacheDir,
                 throughVersion,
-                keepArmorOnDisk: true,
+                inclusive: true,
                 msg => Log($"OTA cache: {msg}"));
             if (removed > 0)
                 Log($"OTA cache: удалено {removed} файл(ов).");

@@ -1,0 +1,143 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace LogSentinelAgent.Tests;
+
+/// <summary>Paths of the built programs, process runs, temp folders and the stub server.</summary>
+internal static class TestSupport
+{
+    public const string AgentKey = "test-agent-key";
+    public const string LlmKey = "test-llm-key";
+
+    public static readonly string RepoRoot = FindRepoRoot();
+
+    // bin/<Configuration>/net10.0 of this test assembly names the configuration of the others.
+    private static readonly string Configuration =
+        new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name;
+
+    public static string BuiltDll(string projectDir, string name) =>
+        Path.Combine(RepoRoot, projectDir, "bin", Configuration, "net10.0", name + ".dll");
+
+    public static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "lsa-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    public static (int ExitCode, string Output) Run(
+        string fileName,
+        IEnumerable<string> args,
+        IDictionary<string, string>? env = null,
+        string? workingDirectory = null)
+    {
+        var psi = new ProcessStartInfo(fileName)
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            RedirectStandardInput = true,
+            UseShellExecute = false,
+            WorkingDirectory = workingDirectory ?? RepoRoot,
+        };
+        foreach (var a in args)
+            psi.ArgumentList.Add(a);
+        foreach (var (k, v) in env ?? new Dictionary<string, string>())
+            psi.Environment[k] = v;
+
+        using var process = Process.Start(psi)!;
+        process.StandardInput.Close();
+        var stderr = process.StandardError.ReadToEndAsync();
+        var stdout = process.StandardOutput.ReadToEnd();
+        if (!process.WaitForExit(TimeSpan.FromMinutes(3)))
+        {
+            process.Kill(true);
+            throw new TimeoutException(fileName + " did not finish.");
+        }
+
+        return (process.ExitCode, stdout + stderr.Result);
+    }
+
+    public static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    private static string FindRepoRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir!.FullName, "LogSentinelAgent.sln")))
+            dir = dir.Parent;
+        return dir.FullName;
+    }
+}
+
+/// <summary>The stub LogSentinel server (stubs/LogSentinelServer) as a process on loopback.</summary>
+internal sealed class StubServer : IDisposable
+{
+    private readonly Process _process;
+
+    public StubServer(string? configJson = null)
+    {
+        DataDir = TestSupport.TempDir();
+        if (configJson is not null)
+            File.WriteAllText(Path.Combine(DataDir, "config.json"), configJson);
+        Url = $"http://127.0.0.1:{TestSupport.FreePort()}";
+        var psi = new ProcessStartInfo("dotnet")
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (var a in new[]
+                 {
+                     TestSupport.BuiltDll("stubs/LogSentinelServer", "LogSentinelServer"), "--urls", Url,
+                     "--data", DataDir, "--api-key", TestSupport.AgentKey, "--llm-key", TestSupport.LlmKey,
+                 })
+            psi.ArgumentList.Add(a);
+        _process = Process.Start(psi)!;
+        _process.OutputDataReceived += (_, e) => Log.Add(e.Data);
+        _process.ErrorDataReceived += (_, e) => Log.Add(e.Data);
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+
+        using var http = new HttpClient();
+        for (var i = 0; i < 100; i++)
+        {
+            try
+            {
+                http.GetAsync(Url + "/").GetAwaiter().GetResult();
+                return;
+            }
+            catch (HttpRequestException)
+            {
+                Thread.Sleep(100);
+            }
+        }
+
+        throw new InvalidOperationException("stub server did not start: " + string.Join("\n", Log));
+    }
+
+    public List<string?> Log { get; } = [];
+
+    public string Url { get; }
+
+    public string DataDir { get; }
+
+    /// <summary>Bodies kept for an endpoint, in arrival order.</summary>
+    public List<string> Received(string endpoint)
+    {
+        var dir = Path.Combine(DataDir, "received", endpoint);
+        return Directory.Exists(dir)
+            ? Directory.GetFiles(dir, "*.json").Order(StringComparer.Ordinal).Select(File.ReadAllText).ToList()
+            : [];
+    }
+
+    public void Dispose()
+    {
+        try { _process.Kill(true); } catch { /* already gone */ }
+        _process.Dispose();
+    }
+}
