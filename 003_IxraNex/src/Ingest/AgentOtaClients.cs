@@ -87,6 +87,10 @@ public sealed class AgentInstallerClient
       }
     }
 
+    // Off Windows a downloaded file runs only with its execute bits set.
+    if (!OperatingSystem.IsWindows())
+      File.SetUnixFileMode(path, File.GetUnixFileMode(path) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
+
     return path;
   }
 
