@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace LogSentinelAgent.Tests;
 
@@ -140,4 +143,71 @@ internal sealed class StubServer : IDisposable
         try { _process.Kill(true); } catch { /* already gone */ }
         _process.Dispose();
     }
+}
+
+/// <summary>
+/// The built agent copied into its own install folder, with appsettings.Local.json pointing at the
+/// stub server and its own log folder and Windows stand-in folder.
+/// </summary>
+internal sealed class AgentInstall
+{
+    public AgentInstall(StubServer server, string agentSettings = "", bool analysis = false)
+    {
+        Dir = TestSupport.TempDir();
+        var built = Path.GetDirectoryName(TestSupport.BuiltDll("003_IxraNex", "LogSentinelAgent"))!;
+        foreach (var file in Directory.GetFiles(built))
+            File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
+        LogDir = Path.Combine(Dir, "data");
+        StandIn = Path.Combine(Dir, "windows");
+        Directory.CreateDirectory(Path.Combine(StandIn, "eventlog"));
+        File.WriteAllText(LocalSettingsPath, $$$"""
+            {"Agent":{"BaseUrl":"{{{server.Url}}}","LogDirectory":"{{{LogDir}}}","DeepSeekApiBase":"{{{server.Url}}}",
+              "EnableAnalysisReports":{{{(analysis ? "true" : "false")}}}{{{agentSettings}}}}}
+            """);
+    }
+
+    public string Dir { get; }
+
+    public string LogDir { get; }
+
+    public string StandIn { get; }
+
+    public string LocalSettingsPath => Path.Combine(Dir, "appsettings.Local.json");
+
+    public (int ExitCode, string Output) Run(params string[] args) =>
+        TestSupport.Run("dotnet", [Path.Combine(Dir, "LogSentinelAgent.dll"), .. args],
+            new Dictionary<string, string> { ["LOGSENTINEL_WINDOWS_STANDIN"] = StandIn }, Dir);
+
+    public AgentInstall WithKey(string key = TestSupport.AgentKey)
+    {
+        var (exit, output) = Run("--protect-key", key);
+        Assert.True(exit == 0, output);
+        return this;
+    }
+
+    /// <summary>Exported events in the form wevtutil qe /f:xml writes.</summary>
+    public void WriteEvents(string logName, params string[] events)
+    {
+        var path = Path.Combine(StandIn, "eventlog", logName + ".xml");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.AppendAllText(path, string.Concat(events));
+    }
+
+    public static string Event(int id, long recordId, TimeSpan age, params (string Name, string Value)[] data) =>
+        "<Event xmlns='http://schemas.microsoft.com/win/2004/08/events/event'><System><Provider Name='Test'/>"
+        + $"<EventID>{id}</EventID><Level>0</Level><TimeCreated SystemTime='{DateTime.UtcNow - age:yyyy-MM-ddTHH:mm:ss.fffffff}Z'/>"
+        + (recordId > 0 ? $"<EventRecordID>{recordId}</EventRecordID>" : "") + "</System><EventData>"
+        + string.Concat(data.Select(d => $"<Data Name='{d.Name}'>{System.Security.SecurityElement.Escape(d.Value)}</Data>"))
+        + "</EventData></Event>";
+}
+
+/// <summary>Fixed options for the agent's classes tested in-process.</summary>
+internal sealed class FixedOptions(IxraNex.Configuration.AgentOptions value)
+    : Microsoft.Extensions.Options.IOptionsMonitor<IxraNex.Configuration.AgentOptions>
+{
+    public IxraNex.Configuration.AgentOptions CurrentValue => value;
+
+    public IxraNex.Configuration.AgentOptions Get(string? name) => value;
+
+    public IDisposable? OnChange(Action<IxraNex.Configuration.AgentOptions, string?> listener) => null;
 }
