@@ -16,7 +16,7 @@ internal static class TestSupport
     public static readonly string RepoRoot = FindRepoRoot();
 
     // bin/<Configuration>/net10.0 of this test assembly names the configuration of the others.
-    private static readonly string Configuration =
+    public static readonly string Configuration =
         new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name;
 
     public static string BuiltDll(string projectDir, string name) =>

@@ -10,7 +10,7 @@ try
         return 0;
     }
 
-    if (!options.NoElevation && !OperatingSystem.IsWindows())
+    if (!options.NoElevation && Environment.OSVersion.Platform != PlatformID.Win32NT)
     {
         Console.Error.WriteLine("LogSentinel Agent Setup поддерживается только в Windows.");
         return 1;

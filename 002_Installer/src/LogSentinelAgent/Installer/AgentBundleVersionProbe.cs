@@ -8,7 +8,7 @@ namespace LogSentinelAgent.Installer;
 /// <summary>Только чтение версии — без извлечения файлов установки на диск.</summary>
 internal static class AgentBundleVersionProbe
 {
-    private const string EmbeddedBundleResourceName = "LogSentinelAgent.AgentBundle.zip";
+    internal const string EmbeddedBundleResourceName = "LogSentinelAgent.AgentBundle.zip";
 
     public static string? TryReadFromDirectory(string? directory) =>
         AgentVersionReader.TryReadVersionFromDirectory(directory ?? "");

@@ -42,7 +42,7 @@ internal static class AppsettingsLocalPreserver
             HostGroup = AppsettingsReader.GetAgentString(local, baseSettings, "HostGroup"),
             CollectionInterval = AppsettingsReader.GetAgentString(local, baseSettings, "CollectionInterval"),
             DataProtectionScope = AppsettingsReader.GetAgentString(local, baseSettings, "DataProtectionScope"),
-            UseNormalizedEventIngest = AppsettingsReader.GetAgentBool(local, baseSettings, "UseNormalizedEventIngest")
+            UseNormalizedEventIngest = AppsettingsReader.GetAgentBool(local, baseSettings, "EnableV2EventIngest")
         };
     }
 
@@ -79,7 +79,7 @@ internal static class AppsettingsLocalPreserver
 
         // A usable organization forces normalized ingest on, even if the snapshot had it false or
         // unset.
-        agent["UseNormalizedEventIngest"] = snapshot.UseNormalizedEventIngest == true || snapshot.HasUsableOrganization;
+        agent["EnableV2EventIngest"] = snapshot.UseNormalizedEventIngest == true || snapshot.HasUsableOrganization;
 
         var root = new JsonObject { ["Agent"] = agent };
         var content = root.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
@@ -122,7 +122,7 @@ internal static class AppsettingsLocalPreserver
         {
             ["OrganizationName"] = organization.Trim(),
             ["BaseUrl"] = baseUrl.Trim(),
-            ["UseNormalizedEventIngest"] = true,
+            ["EnableV2EventIngest"] = true,
             ["EventMaxWindowHours"] = 48,
             ["EventInitialLookbackHours"] = 48
         };
