@@ -22,11 +22,28 @@ internal static class TestSupport
     public static string BuiltDll(string projectDir, string name) =>
         Path.Combine(RepoRoot, projectDir, "bin", Configuration, "net10.0", name + ".dll");
 
+    private static readonly List<string> TempDirs = CleanUpAtExit();
+
     public static string TempDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "lsa-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
+        lock (TempDirs)
+            TempDirs.Add(dir);
         return dir;
+    }
+
+    private static List<string> CleanUpAtExit()
+    {
+        var dirs = new List<string>();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            foreach (var dir in dirs)
+            {
+                try { Directory.Delete(dir, true); } catch { /* still in use */ }
+            }
+        };
+        return dirs;
     }
 
     public static (int ExitCode, string Output) Run(
