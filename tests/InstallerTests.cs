@@ -99,8 +99,11 @@ public class InstallerTests
     [Fact]
     public void WindowRefusesAnEmptyOrganizationAndInstalls()
     {
-        var display = ":" + Enumerable.Range(90, 10).First(n => !File.Exists($"/tmp/.X11-unix/X{n}"));
+        var number = Enumerable.Range(90, 10).First(n => !File.Exists($"/tmp/.X11-unix/X{n}"));
+        var display = ":" + number;
         using var xvfb = Process.Start("Xvfb", display + " -screen 0 1024x768x24")!;
+        for (var i = 0; i < 100 && !File.Exists($"/tmp/.X11-unix/X{number}"); i++)
+            Thread.Sleep(100);
         var target = Path.Combine(TestSupport.TempDir(), "gui");
         var psi = new ProcessStartInfo("mono") { ArgumentList = { SetupExe, "--no-elevation" }, UseShellExecute = false };
         foreach (var (k, v) in Env(display))
@@ -113,26 +116,27 @@ public class InstallerTests
                 [.. sync ? ["search", "--sync"] : new[] { "search" }, "--onlyvisible", "--name", "^LogSentinel Agent Setup$"],
                 Env(display)).Output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
             var main = Windows(sync: true)[0];
-            // The window may take a moment to accept keys: Return (the Install button) until the message shows.
-            var until = DateTime.UtcNow.AddSeconds(30);
-            string[] messages;
-            do
+            string[] Messages() => Windows().Where(w => w != main).ToArray();
+            // The window may take a moment to take keys: each step is repeated until its effect shows.
+            bool Until(Func<bool> done, Action step)
             {
-                Xdo("windowfocus", "--sync", main);
-                Xdo("key", "Return");
-                Thread.Sleep(1000);
-                messages = Windows().Where(w => w != main).ToArray();
-            }
-            while (messages.Length == 0 && DateTime.UtcNow < until);
+                for (var end = DateTime.UtcNow.AddSeconds(30); !done(); Thread.Sleep(700))
+                {
+                    if (DateTime.UtcNow > end)
+                        return false;
+                    step();
+                }
 
-            Assert.True(messages.Length > 0, "no message for the empty organization");
-            foreach (var message in messages)
-            {
-                Xdo("windowfocus", "--sync", message);
-                Xdo("key", "Return");
+                return true;
             }
 
-            Thread.Sleep(500);
+            Assert.True(Until(() => Messages().Length > 0, () => Xdo("windowfocus", "--sync", main, "key", "Return")),
+                "no message for the empty organization");
+            Assert.True(Until(() => Messages().Length == 0, () =>
+            {
+                foreach (var message in Messages())
+                    Xdo("windowfocus", "--sync", message, "key", "Return");
+            }));
             Xdo("windowfocus", "--sync", main);
             foreach (var field in new[] { "Gui Org", "http://127.0.0.1:9", "key-1", "", target })
             {
@@ -142,9 +146,7 @@ public class InstallerTests
             }
 
             Xdo("key", "Return");
-            until = DateTime.UtcNow.AddSeconds(30);
-            while (!File.Exists(Path.Combine(_standIn, "services", "LogSentinelAgent.service")) && DateTime.UtcNow < until)
-                Thread.Sleep(200);
+            Until(() => File.Exists(Path.Combine(_standIn, "services", "LogSentinelAgent.service")), () => { });
             Assert.Equal("Gui Org", (string?)Local(target)["OrganizationName"]);
             Assert.Contains("state=RUNNING", ServiceState());
         }
