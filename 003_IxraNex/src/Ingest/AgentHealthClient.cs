@@ -17,18 +17,40 @@ public sealed class AgentHealthPayload
   public List<string> NetworkAddresses { get; set; } = [];
 }
 
-/// <summary>POST {AgentHealthRelativePath}: heartbeat агента.</summary>
-public sealed class AgentHealthClient
+/// <summary>POST JSON with machineGuid and hostGroup in the query; a failure is logged, never thrown.</summary>
+public abstract class AgentPostClient
 {
   private readonly HttpClient _http;
   private readonly IOptionsMonitor<AgentOptions> _options;
-  private readonly ILogger<AgentHealthClient> _logger;
+  private readonly ILogger _logger;
 
-  public AgentHealthClient(HttpClient http, IOptionsMonitor<AgentOptions> options, ILogger<AgentHealthClient> logger)
+  protected AgentPostClient(HttpClient http, IOptionsMonitor<AgentOptions> options, ILogger logger)
   {
     _http = http;
     _options = options;
     _logger = logger;
+  }
+
+  protected Task<bool> PostAsync(
+    Func<AgentOptions, string> relativePath,
+    string machineGuid,
+    string hostGroup,
+    string apiKey,
+    object payload,
+    CancellationToken cancellationToken)
+  {
+    var opts = _options.CurrentValue;
+    var uri = AgentHttp.AgentUri(opts, relativePath(opts), machineGuid, hostGroup);
+    return AgentHttp.TryPostAsync(_http, uri, payload, apiKey, _logger, cancellationToken);
+  }
+}
+
+/// <summary>POST {AgentHealthRelativePath}: heartbeat агента.</summary>
+public sealed class AgentHealthClient : AgentPostClient
+{
+  public AgentHealthClient(HttpClient http, IOptionsMonitor<AgentOptions> options, ILogger<AgentHealthClient> logger)
+    : base(http, options, logger)
+  {
   }
 
   public Task<bool> PostAsync(
@@ -36,26 +58,16 @@ public sealed class AgentHealthClient
     string hostGroup,
     string apiKey,
     AgentHealthPayload payload,
-    CancellationToken cancellationToken)
-  {
-    var opts = _options.CurrentValue;
-    var uri = AgentHttp.AgentUri(opts, opts.AgentHealthRelativePath, machineGuid, hostGroup);
-    return AgentHttp.TryPostAsync(_http, uri, payload, apiKey, _logger, cancellationToken);
-  }
+    CancellationToken cancellationToken) =>
+    PostAsync(o => o.AgentHealthRelativePath, machineGuid, hostGroup, apiKey, payload, cancellationToken);
 }
 
 /// <summary>POST {AgentMetricsRelativePath}: метрики хоста; true только при успехе.</summary>
-public sealed class AgentMetricsClient
+public sealed class AgentMetricsClient : AgentPostClient
 {
-  private readonly HttpClient _http;
-  private readonly IOptionsMonitor<AgentOptions> _options;
-  private readonly ILogger<AgentMetricsClient> _logger;
-
   public AgentMetricsClient(HttpClient http, IOptionsMonitor<AgentOptions> options, ILogger<AgentMetricsClient> logger)
+    : base(http, options, logger)
   {
-    _http = http;
-    _options = options;
-    _logger = logger;
   }
 
   public Task<bool> PostAsync(
@@ -63,10 +75,6 @@ public sealed class AgentMetricsClient
     string hostGroup,
     string apiKey,
     HostMetricsPayload metrics,
-    CancellationToken cancellationToken)
-  {
-    var opts = _options.CurrentValue;
-    var uri = AgentHttp.AgentUri(opts, opts.AgentMetricsRelativePath, machineGuid, hostGroup);
-    return AgentHttp.TryPostAsync(_http, uri, metrics, apiKey, _logger, cancellationToken);
-  }
+    CancellationToken cancellationToken) =>
+    PostAsync(o => o.AgentMetricsRelativePath, machineGuid, hostGroup, apiKey, metrics, cancellationToken);
 }
