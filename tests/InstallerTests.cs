@@ -112,10 +112,10 @@ public class InstallerTests
         try
         {
             void Xdo(params string[] args) => TestSupport.Run("xdotool", args, Env(display));
-            string[] Windows(bool sync = false) => TestSupport.Run("xdotool",
-                [.. sync ? ["search", "--sync"] : new[] { "search" }, "--onlyvisible", "--name", "^LogSentinel Agent Setup$"],
+            string[] Windows(params string[] options) => TestSupport.Run("xdotool",
+                ["search", .. options, "--onlyvisible", "--name", "^LogSentinel Agent Setup$"],
                 Env(display)).Output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
-            var main = Windows(sync: true)[0];
+            var main = Windows("--sync")[0];
             string[] Messages() => Windows().Where(w => w != main).ToArray();
             // The window may take a moment to take keys: each step is repeated until its effect shows.
             bool Until(Func<bool> done, Action step)
