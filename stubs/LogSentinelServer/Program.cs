@@ -20,10 +20,15 @@ Directory.CreateDirectory(dataDir);
 bool HasKey(HttpRequest request, string key) =>
     string.Equals(request.Headers.Authorization.ToString(), "Bearer " + key, StringComparison.Ordinal);
 
-async Task<string> KeepAsync(HttpRequest request, string endpoint)
+async Task<string> ReadBodyAsync(HttpRequest request)
 {
     using var reader = new StreamReader(request.Body, Encoding.UTF8);
-    var body = await reader.ReadToEndAsync();
+    return await reader.ReadToEndAsync();
+}
+
+async Task<string> KeepAsync(HttpRequest request, string endpoint, string? body = null)
+{
+    body ??= await ReadBodyAsync(request);
     var dir = Path.Combine(dataDir, "received", endpoint);
     Directory.CreateDirectory(dir);
     var name = $"{DateTime.UtcNow:yyyyMMdd_HHmmss_fffffff}_{Interlocked.Increment(ref sequence):D6}";
@@ -53,8 +58,7 @@ app.MapGet("/api/v1/agent/config", async (HttpRequest request) =>
 
 app.MapPost("/api/v2/events/ingest", async (HttpRequest request) =>
 {
-    using var reader = new StreamReader(request.Body, Encoding.UTF8);
-    var body = await reader.ReadToEndAsync();
+    var body = await ReadBodyAsync(request);
     string? why;
     try
     {
@@ -73,8 +77,7 @@ app.MapPost("/api/v2/events/ingest", async (HttpRequest request) =>
     if (why is not null)
         return Results.BadRequest(new { error = why });
 
-    request.Body = new MemoryStream(Encoding.UTF8.GetBytes(body));
-    await KeepAsync(request, "events-ingest");
+    await KeepAsync(request, "events-ingest", body);
     return Results.Ok(new { accepted = true });
 });
 
